@@ -1,0 +1,6 @@
+namespace DorsaNia.Helper
+{
+    class SqlServerHelper
+    {
+    }
+}
