@@ -103,7 +103,8 @@ namespace DorsaNia.Logic
                     {
                         try
                         {
-                            currentDir = (currentDir.Length > 0) ? (currentDir + ConfigHelper.Config.Seperator + filess) : (filess);
+                            // An empty first segment is the root of an absolute path, such as "/var/x".
+                            currentDir = (currentDir.Length > 0 || filess.Length == 0) ? (currentDir + ConfigHelper.Config.Seperator + filess) : (filess);
                             if (!Directory.Exists(currentDir))
                             {
                                 Directory.CreateDirectory(currentDir);
