@@ -15,7 +15,7 @@ namespace DorsaNia.Logic
         /// BelroTo\Log\BelroToBlacklistUpdateOnLaneService\&lt;yyyy-MM-dd&gt;\14\14-3.txt. An
         /// empty LaneID gives 14.txt. Drive is joined with no separator, so it must end with one.
         /// </summary>
-        public static void WriteLog(string message, Boolean IsSuccess, string LaneID = "")
+        public static void WriteLog(string message, Boolean IsSuccess = false, string LaneID = "")
         {
             try
             {

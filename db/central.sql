@@ -1,0 +1,45 @@
+-- Central database: plazas, lanes, per-lane transfer state and the procedures the service
+-- calls. Tables are kept when the file is loaded again.
+
+CREATE TABLE IF NOT EXISTS mplazas (
+    PlazaID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    ServerIPAddress VARCHAR(50) NOT NULL,
+    IsSource TINYINT NOT NULL DEFAULT 1,
+    Active TINYINT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS mlaneconfiguration (
+    TollLaneID INT NOT NULL PRIMARY KEY,
+    LaneIP VARCHAR(50) NOT NULL,
+    LaneDatabaseName VARCHAR(64) NOT NULL,
+    LaneTypeID INT NOT NULL DEFAULT 1
+);
+
+-- One row per lane. BlacklistUpdateTillTime is the newest blacklist SynchTime the lane holds;
+-- IsInitTransfer = 0 asks for a full init load.
+CREATE TABLE IF NOT EXISTS LaneFastagProcess (
+    LaneID INT NOT NULL PRIMARY KEY,
+    LaneTypeID INT NOT NULL DEFAULT 1,
+    IsDataMove TINYINT NOT NULL DEFAULT 1,
+    IsActive TINYINT NOT NULL DEFAULT 0,
+    IsBlackListReq TINYINT NOT NULL DEFAULT 1,
+    IsInitTransfer TINYINT NOT NULL DEFAULT 0,
+    IsUpdate TINYINT NOT NULL DEFAULT 0,
+    BlacklistUpdateTime DATETIME NULL,
+    BlacklistUpdateTillTime DATETIME(3) NOT NULL DEFAULT '2000-01-01',
+    BlacklistMergeTime DATETIME NOT NULL DEFAULT '2000-01-01'
+);
+
+DELIMITER //
+
+-- 1: every lane of type 1.
+CREATE OR REPLACE PROCEDURE USP_Fastag_BlacklistStatus_Get(IN OperationType INT, IN _LaneID INT, IN _IsActive INT)
+BEGIN
+    IF OperationType = 1 THEN
+        SELECT p.LaneID, c.LaneIP, c.LaneDatabaseName, p.IsActive
+        FROM LaneFastagProcess p INNER JOIN mlaneconfiguration c ON p.LaneID = c.TollLaneID
+        WHERE c.LaneTypeID = 1;
+    END IF;
+END //
+
+DELIMITER ;
