@@ -32,13 +32,16 @@ CREATE TABLE IF NOT EXISTS LaneFastagProcess (
 
 DELIMITER //
 
--- 1: every lane of type 1.
+-- 1: every lane of type 1. 11: _LaneID is up (_IsActive = 1) or down.
 CREATE OR REPLACE PROCEDURE USP_Fastag_BlacklistStatus_Get(IN OperationType INT, IN _LaneID INT, IN _IsActive INT)
 BEGIN
     IF OperationType = 1 THEN
         SELECT p.LaneID, c.LaneIP, c.LaneDatabaseName, p.IsActive
         FROM LaneFastagProcess p INNER JOIN mlaneconfiguration c ON p.LaneID = c.TollLaneID
         WHERE c.LaneTypeID = 1;
+    ELSEIF OperationType = 11 THEN
+        UPDATE LaneFastagProcess SET IsActive = _IsActive WHERE LaneID = _LaneID;
+        SELECT 'done' AS RESULT;
     END IF;
 END //
 
