@@ -1,5 +1,5 @@
--- Central database: plazas, lanes, per-lane transfer state and the procedures the service
--- calls. Tables are kept when the file is loaded again.
+-- Central database: plazas, lanes, per-lane transfer state, the blacklist and the
+-- procedures the service calls. Tables are kept when the file is loaded again.
 
 CREATE TABLE IF NOT EXISTS mplazas (
     PlazaID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
@@ -30,15 +30,37 @@ CREATE TABLE IF NOT EXISTS LaneFastagProcess (
     BlacklistMergeTime DATETIME NOT NULL DEFAULT '2000-01-01'
 );
 
+-- The central blacklist: one row per tag, SynchTime is when it last changed.
+CREATE TABLE IF NOT EXISTS blacklisttags (
+    CardID VARCHAR(50) NOT NULL PRIMARY KEY,
+    Status VARCHAR(10) NOT NULL,
+    EffectiveDate DATETIME(3) NOT NULL,
+    ReasonCode VARCHAR(10) NOT NULL,
+    BLHID VARCHAR(20) NOT NULL DEFAULT '',
+    SynchTime DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3) ON UPDATE CURRENT_TIMESTAMP(3)
+);
+
+-- The lanes the transfer passes serve.
+CREATE OR REPLACE VIEW servedlanes AS
+SELECT p.LaneID, c.LaneIP, c.LaneDatabaseName, p.IsInitTransfer, p.BlacklistUpdateTillTime, p.BlacklistMergeTime
+FROM LaneFastagProcess p INNER JOIN mlaneconfiguration c ON p.LaneID = c.TollLaneID
+WHERE p.IsDataMove = 1 AND p.IsActive = 1 AND p.IsBlackListReq = 1 AND p.LaneTypeID = 1;
+
 DELIMITER //
 
--- 1: every lane of type 1. 11: _LaneID is up (_IsActive = 1) or down.
+-- 1: every lane of type 1. 8: lanes for the diff and the tags they lack. 11: _LaneID is
+-- up (_IsActive = 1) or down.
 CREATE OR REPLACE PROCEDURE USP_Fastag_BlacklistStatus_Get(IN OperationType INT, IN _LaneID INT, IN _IsActive INT)
 BEGIN
     IF OperationType = 1 THEN
         SELECT p.LaneID, c.LaneIP, c.LaneDatabaseName, p.IsActive
         FROM LaneFastagProcess p INNER JOIN mlaneconfiguration c ON p.LaneID = c.TollLaneID
         WHERE c.LaneTypeID = 1;
+    ELSEIF OperationType = 8 THEN
+        SELECT LaneID, LaneIP, LaneDatabaseName, BlacklistUpdateTillTime AS LastSynchTime, BlacklistUpdateTillTime
+        FROM servedlanes WHERE IsInitTransfer = 1;
+        SELECT CardID, Status, EffectiveDate, ReasonCode, BLHID, SynchTime FROM blacklisttags
+        WHERE SynchTime > (SELECT MIN(BlacklistUpdateTillTime) FROM servedlanes WHERE IsInitTransfer = 1);
     ELSEIF OperationType = 11 THEN
         UPDATE LaneFastagProcess SET IsActive = _IsActive WHERE LaneID = _LaneID;
         SELECT 'done' AS RESULT;

@@ -101,13 +101,17 @@ namespace DorsaNia.Tests
         }
 
         /// <summary>
-        /// Empties the central tables and registers this machine as the source plaza at the
+        /// Empties the central tables and both lanes, and registers this machine as the source plaza at the
         /// given address.
         /// </summary>
         public static void Reset(string plazaIP = "127.0.0.1")
         {
-            Query(Central, "DELETE FROM mplazas; DELETE FROM mlaneconfiguration; DELETE FROM LaneFastagProcess;" +
+            Query(Central, "DELETE FROM mplazas; DELETE FROM mlaneconfiguration; DELETE FROM LaneFastagProcess; DELETE FROM blacklisttags;" +
                 " INSERT INTO mplazas(ServerIPAddress, IsSource, Active) VALUES (@p0, 1, 1);", plazaIP);
+            foreach (string lane in new[] { "lane1", "lane2" })
+            {
+                Query(Lane(lane), "TRUNCATE ihmclblacklistfinaltagdetails; TRUNCATE ihmclblacklistfinaltagdetailstemp; TRUNCATE fastagblacklistupdatehistory;");
+            }
         }
 
         /// <summary>Registers a lane of type 1 at 127.0.0.1, served by the transfer passes.</summary>
@@ -117,5 +121,19 @@ namespace DorsaNia.Tests
                 " INSERT INTO LaneFastagProcess(LaneID, LaneTypeID, IsDataMove, IsActive, IsBlackListReq, IsInitTransfer, BlacklistUpdateTillTime) VALUES (@p0, 1, 1, @p4, 1, @p2, @p3);",
                 laneID, database, isInitTransfer, tillTime, isActive);
         }
+
+        public static void AddTag(string cardID, string status, string synchTime = null)
+        {
+            Query(Central, "INSERT INTO blacklisttags(CardID, Status, EffectiveDate, ReasonCode, BLHID, SynchTime) VALUES (@p0, @p1, '2026-12-01 10:00:00', '01', '7', IFNULL(@p2, NOW(3)));",
+                cardID, status, synchTime);
+        }
+
+        public static DateTime TillTime(int laneID) => Convert.ToDateTime(Scalar(Central, "SELECT BlacklistUpdateTillTime FROM LaneFastagProcess WHERE LaneID=@p0;", laneID));
+
+        public static DateTime NewestSynchTime() => Convert.ToDateTime(Scalar(Central, "SELECT MAX(SynchTime) FROM blacklisttags;"));
+
+        /// <summary>A lane table as "TagID=Status" pairs in TagID order.</summary>
+        public static string LaneTags(string database, string table = "ihmclblacklistfinaltagdetails") =>
+            string.Join(",", Query(Lane(database), "SELECT TagID, Status FROM " + table + " ORDER BY TagID;").Rows.Cast<DataRow>().Select(r => r[0] + "=" + r[1]));
     }
 }
