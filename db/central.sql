@@ -48,7 +48,8 @@ WHERE p.IsDataMove = 1 AND p.IsActive = 1 AND p.IsBlackListReq = 1 AND p.LaneTyp
 
 DELIMITER //
 
--- 1: every lane of type 1. 8: lanes for the diff and the tags they lack. 11: _LaneID is
+-- 1: every lane of type 1. 8: lanes for the diff and the tags they lack. 9: lanes waiting
+-- for an init load and the whole blacklist. 10: init load of _LaneID done. 11: _LaneID is
 -- up (_IsActive = 1) or down.
 CREATE OR REPLACE PROCEDURE USP_Fastag_BlacklistStatus_Get(IN OperationType INT, IN _LaneID INT, IN _IsActive INT)
 BEGIN
@@ -61,6 +62,15 @@ BEGIN
         FROM servedlanes WHERE IsInitTransfer = 1;
         SELECT CardID, Status, EffectiveDate, ReasonCode, BLHID, SynchTime FROM blacklisttags
         WHERE SynchTime > (SELECT MIN(BlacklistUpdateTillTime) FROM servedlanes WHERE IsInitTransfer = 1);
+    ELSEIF OperationType = 9 THEN
+        SELECT LaneID, LaneIP, LaneDatabaseName, BlacklistMergeTime FROM servedlanes WHERE IsInitTransfer = 0;
+        SELECT CardID AS TagID, Status, EffectiveDate, ReasonCode, BLHID, SynchTime FROM blacklisttags;
+    ELSEIF OperationType = 10 THEN
+        UPDATE LaneFastagProcess
+        SET IsInitTransfer = 1, BlacklistMergeTime = NOW(),
+            BlacklistUpdateTillTime = IFNULL((SELECT MAX(SynchTime) FROM blacklisttags), BlacklistUpdateTillTime)
+        WHERE LaneID = _LaneID;
+        SELECT 'done' AS RESULT;
     ELSEIF OperationType = 11 THEN
         UPDATE LaneFastagProcess SET IsActive = _IsActive WHERE LaneID = _LaneID;
         SELECT 'done' AS RESULT;

@@ -1,5 +1,5 @@
--- One lane database. The temp table has the live table's columns in the same order, because
--- the service bulk-copies into it by position.
+-- One lane database. The init and temp tables have the live table's columns in the same
+-- order, because the service swaps them with RENAME TABLE and bulk-copies by position.
 
 CREATE TABLE IF NOT EXISTS ihmclblacklistfinaltagdetails (
     TagID VARCHAR(50) NOT NULL,
@@ -11,6 +11,7 @@ CREATE TABLE IF NOT EXISTS ihmclblacklistfinaltagdetails (
     UNIQUE KEY UK_TagID (TagID)
 );
 CREATE TABLE IF NOT EXISTS ihmclblacklistfinaltagdetailstemp LIKE ihmclblacklistfinaltagdetails;
+CREATE TABLE IF NOT EXISTS ihmclblacklistfinaltagdetailsinit LIKE ihmclblacklistfinaltagdetails;
 
 CREATE TABLE IF NOT EXISTS fastagblacklistupdatehistory (
     ProjectID INT NOT NULL,

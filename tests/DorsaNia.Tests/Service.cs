@@ -110,7 +110,8 @@ namespace DorsaNia.Tests
                 " INSERT INTO mplazas(ServerIPAddress, IsSource, Active) VALUES (@p0, 1, 1);", plazaIP);
             foreach (string lane in new[] { "lane1", "lane2" })
             {
-                Query(Lane(lane), "TRUNCATE ihmclblacklistfinaltagdetails; TRUNCATE ihmclblacklistfinaltagdetailstemp; TRUNCATE fastagblacklistupdatehistory;");
+                Query(Lane(lane), "TRUNCATE ihmclblacklistfinaltagdetails; TRUNCATE ihmclblacklistfinaltagdetailstemp; TRUNCATE ihmclblacklistfinaltagdetailsinit;" +
+                    " TRUNCATE fastagblacklistupdatehistory;");
             }
         }
 

@@ -1,0 +1,65 @@
+using DorsaNia.Logic;
+using Microsoft.Extensions.Hosting;
+using Xunit;
+
+namespace DorsaNia.Tests
+{
+    public class InitLoadTests
+    {
+        [Fact]
+        public void PendingLaneGetsTheWholeListInBatchesAndRecentArchivesReplayed()
+        {
+            using var service = new Service();
+            Db.Reset();
+            Db.AddLane(1, "lane1", isInitTransfer: 0);
+            Db.Query(Db.Central, "UPDATE LaneFastagProcess SET BlacklistMergeTime = NOW() - INTERVAL 1 HOUR WHERE LaneID=1;");
+            Db.Query(Db.Lane("lane1"), "INSERT INTO ihmclblacklistfinaltagdetails(TagID, Status) VALUES ('STALE', 'B');");
+            for (int i = 1; i <= 5; i++)
+            {
+                Db.AddTag("T" + i, "B");
+            }
+            string archive = service.LaneFolder("BlacklistFiles", 1) + "/Updated/" + service.Today;
+            Directory.CreateDirectory(archive);
+            File.WriteAllText(archive + "/recent.xml", "<NewDataSet />");
+            File.WriteAllText(archive + "/old.xml", "<NewDataSet />");
+            File.SetLastAccessTime(archive + "/old.xml", DateTime.Now.AddHours(-2));
+
+            service.Start("--SynchRecordCount=2");
+
+            string replayed = service.LaneFolder("BlacklistFilesForLane", 1) + "/recent.xml";
+            Service.WaitFor(() => File.Exists(replayed), "the replayed archive");
+            Assert.Equal("T1=B,T2=B,T3=B,T4=B,T5=B", Db.LaneTags("lane1"));
+            Assert.Equal(1, Convert.ToInt32(Db.Scalar(Db.Central, "SELECT IsInitTransfer FROM LaneFastagProcess WHERE LaneID=1;")));
+            Assert.Equal(Db.NewestSynchTime(), Db.TillTime(1));
+            Assert.True(File.Exists(archive + "/old.xml"));
+            // Five tags in batches of two.
+            Assert.True(System.Text.RegularExpressions.Regex.Matches(service.Log(), "Bulk inserted in ihmclblacklistfinaltagdetailsinit, Lane No. 1").Count > 1);
+        }
+
+        [Fact]
+        public void FirstPassOfANewDayMarksEveryLaneForAnInitLoad()
+        {
+            using var service = new Service();
+            Db.Reset();
+            // Lanes of type 2 are neither checked nor served, so only the daily reset touches them.
+            Db.Query(Db.Central, "INSERT INTO LaneFastagProcess(LaneID, LaneTypeID, IsInitTransfer) VALUES (1, 2, 1), (2, 2, 1);");
+            Logic.Logic.LastInitTime = DateTime.Now.AddDays(-1);
+
+            using IHost host = Program.CreateHostBuilder(new[] { "--Drive=" + service.Drive, "--UniqueTagInit=1" }).Build();
+            host.Start();
+            try
+            {
+                Service.WaitFor(() => Convert.ToInt32(Db.Scalar(Db.Central, "SELECT SUM(IsInitTransfer) FROM LaneFastagProcess;")) == 0, "the daily reset");
+                Assert.Equal(DateTime.Today, Logic.Logic.LastInitTime.Date);
+                Service.WaitFor(() => service.Log().Contains("Going to fetch Diff TagID..."), "the diff pass");
+            }
+            finally
+            {
+                // The loops end after their current pass; let it finish before the next test.
+                Logic.Logic.IsThreadStart = false;
+                host.StopAsync().Wait();
+                Thread.Sleep(1000);
+            }
+        }
+    }
+}
