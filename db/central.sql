@@ -1,5 +1,5 @@
--- Central database: plazas, lanes, per-lane transfer state, the blacklist and the
--- procedures the service calls. Tables are kept when the file is loaded again.
+-- Central database: plazas, lanes, per-lane transfer state, the blacklist, plate numbers
+-- and the procedures the service calls. Tables are kept when the file is loaded again.
 
 CREATE TABLE IF NOT EXISTS mplazas (
     PlazaID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
@@ -40,6 +40,11 @@ CREATE TABLE IF NOT EXISTS blacklisttags (
     SynchTime DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3) ON UPDATE CURRENT_TIMESTAMP(3)
 );
 
+CREATE TABLE IF NOT EXISTS fastagplatenumbers (
+    TagID VARCHAR(50) NOT NULL PRIMARY KEY,
+    PlateNumber VARCHAR(20) NOT NULL
+);
+
 -- The lanes the transfer passes serve.
 CREATE OR REPLACE VIEW servedlanes AS
 SELECT p.LaneID, c.LaneIP, c.LaneDatabaseName, p.IsInitTransfer, p.BlacklistUpdateTillTime, p.BlacklistMergeTime
@@ -75,6 +80,12 @@ BEGIN
         UPDATE LaneFastagProcess SET IsActive = _IsActive WHERE LaneID = _LaneID;
         SELECT 'done' AS RESULT;
     END IF;
+END //
+
+CREATE OR REPLACE PROCEDURE USP_Fastag_PlateNumber_Get()
+BEGIN
+    SELECT LaneID, LaneIP, LaneDatabaseName FROM servedlanes;
+    SELECT TagID, PlateNumber FROM fastagplatenumbers;
 END //
 
 DELIMITER ;

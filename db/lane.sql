@@ -21,3 +21,9 @@ CREATE TABLE IF NOT EXISTS fastagblacklistupdatehistory (
     NetworkStatus VARCHAR(50),
     PRIMARY KEY (ProjectID, PlazaID)
 );
+
+CREATE TABLE IF NOT EXISTS mfastagdetails (
+    TagID VARCHAR(50) NOT NULL PRIMARY KEY,
+    PlateNumber VARCHAR(20)
+);
+CREATE TABLE IF NOT EXISTS mfastagdetailstemp LIKE mfastagdetails;

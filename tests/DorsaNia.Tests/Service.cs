@@ -107,11 +107,12 @@ namespace DorsaNia.Tests
         public static void Reset(string plazaIP = "127.0.0.1")
         {
             Query(Central, "DELETE FROM mplazas; DELETE FROM mlaneconfiguration; DELETE FROM LaneFastagProcess; DELETE FROM blacklisttags;" +
+                " DELETE FROM fastagplatenumbers;" +
                 " INSERT INTO mplazas(ServerIPAddress, IsSource, Active) VALUES (@p0, 1, 1);", plazaIP);
             foreach (string lane in new[] { "lane1", "lane2" })
             {
                 Query(Lane(lane), "TRUNCATE ihmclblacklistfinaltagdetails; TRUNCATE ihmclblacklistfinaltagdetailstemp; TRUNCATE ihmclblacklistfinaltagdetailsinit;" +
-                    " TRUNCATE fastagblacklistupdatehistory;");
+                    " TRUNCATE fastagblacklistupdatehistory; TRUNCATE mfastagdetails; TRUNCATE mfastagdetailstemp;");
             }
         }
 
@@ -133,8 +134,8 @@ namespace DorsaNia.Tests
 
         public static DateTime NewestSynchTime() => Convert.ToDateTime(Scalar(Central, "SELECT MAX(SynchTime) FROM blacklisttags;"));
 
-        /// <summary>A lane table as "TagID=Status" pairs in TagID order.</summary>
-        public static string LaneTags(string database, string table = "ihmclblacklistfinaltagdetails") =>
-            string.Join(",", Query(Lane(database), "SELECT TagID, Status FROM " + table + " ORDER BY TagID;").Rows.Cast<DataRow>().Select(r => r[0] + "=" + r[1]));
+        /// <summary>A lane table as "TagID=Status" (or another column) pairs in TagID order.</summary>
+        public static string LaneTags(string database, string table = "ihmclblacklistfinaltagdetails", string column = "Status") =>
+            string.Join(",", Query(Lane(database), "SELECT TagID, " + column + " FROM " + table + " ORDER BY TagID;").Rows.Cast<DataRow>().Select(r => r[0] + "=" + r[1]));
     }
 }
