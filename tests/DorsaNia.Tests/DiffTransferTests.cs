@@ -69,7 +69,7 @@ namespace DorsaNia.Tests
 
             Service.WaitFor(() => Db.TillTime(2) == Db.NewestSynchTime(), "the pass of lane 2");
             Assert.Equal("NEW1=B,NEW2=B,NEW3=B", Db.LaneTags("lane2"));
-            Service.WaitFor(() => Convert.ToInt32(Db.Scalar(Db.Central, "SELECT IsInitTransfer FROM LaneFastagProcess WHERE LaneID=1;")) == 0, "lane 1 marked for an init load");
+            Service.WaitFor(() => Convert.ToInt32(Db.LaneProcess(1, "IsInitTransfer")) == 0, "lane 1 marked for an init load");
             Assert.Equal("", Db.LaneTags("lane1"));
             Assert.Equal(new DateTime(2000, 1, 1), Db.TillTime(1));
         }

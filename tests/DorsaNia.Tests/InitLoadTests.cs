@@ -29,7 +29,7 @@ namespace DorsaNia.Tests
             string replayed = service.LaneFolder("BlacklistFilesForLane", 1) + "/recent.xml";
             Service.WaitFor(() => File.Exists(replayed), "the replayed archive");
             Assert.Equal("T1=B,T2=B,T3=B,T4=B,T5=B", Db.LaneTags("lane1"));
-            Assert.Equal(1, Convert.ToInt32(Db.Scalar(Db.Central, "SELECT IsInitTransfer FROM LaneFastagProcess WHERE LaneID=1;")));
+            Assert.Equal(1, Convert.ToInt32(Db.LaneProcess(1, "IsInitTransfer")));
             Assert.Equal(Db.NewestSynchTime(), Db.TillTime(1));
             Assert.True(File.Exists(archive + "/old.xml"));
             // Five tags in batches of two.

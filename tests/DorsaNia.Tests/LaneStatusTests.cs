@@ -17,8 +17,8 @@ namespace DorsaNia.Tests
 
             Service.WaitFor(() => service.Log("_Intit.txt").Contains("Lane-3 is Down"), "the lane status");
             Assert.Contains("Lane-1 is Up", service.Log("_Intit.txt"));
-            Assert.Equal(1, Convert.ToInt32(Db.Scalar(Db.Central, "SELECT IsActive FROM LaneFastagProcess WHERE LaneID=1;")));
-            Assert.Equal(0, Convert.ToInt32(Db.Scalar(Db.Central, "SELECT IsActive FROM LaneFastagProcess WHERE LaneID=3;")));
+            Assert.Equal(1, Convert.ToInt32(Db.LaneProcess(1, "IsActive")));
+            Assert.Equal(0, Convert.ToInt32(Db.LaneProcess(3, "IsActive")));
         }
     }
 }

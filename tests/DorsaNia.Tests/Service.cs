@@ -130,7 +130,10 @@ namespace DorsaNia.Tests
                 cardID, status, synchTime);
         }
 
-        public static DateTime TillTime(int laneID) => Convert.ToDateTime(Scalar(Central, "SELECT BlacklistUpdateTillTime FROM LaneFastagProcess WHERE LaneID=@p0;", laneID));
+        /// <summary>One column of a lane's LaneFastagProcess row.</summary>
+        public static object LaneProcess(int laneID, string column) => Scalar(Central, "SELECT " + column + " FROM LaneFastagProcess WHERE LaneID=@p0;", laneID);
+
+        public static DateTime TillTime(int laneID) => Convert.ToDateTime(LaneProcess(laneID, "BlacklistUpdateTillTime"));
 
         public static DateTime NewestSynchTime() => Convert.ToDateTime(Scalar(Central, "SELECT MAX(SynchTime) FROM blacklisttags;"));
 
