@@ -68,12 +68,16 @@ BEGIN
         SELECT CardID, Status, EffectiveDate, ReasonCode, BLHID, SynchTime FROM blacklisttags
         WHERE SynchTime > (SELECT MIN(BlacklistUpdateTillTime) FROM servedlanes WHERE IsInitTransfer = 1);
     ELSEIF OperationType = 9 THEN
+        -- The lanes' till-time is the newest SynchTime of the list handed out here; read before
+        -- the tag SELECT, so a change in between is sent again by the diff rather than lost.
+        UPDATE LaneFastagProcess
+        SET BlacklistUpdateTillTime = IFNULL((SELECT MAX(SynchTime) FROM blacklisttags), BlacklistUpdateTillTime)
+        WHERE LaneID IN (SELECT LaneID FROM servedlanes WHERE IsInitTransfer = 0);
         SELECT LaneID, LaneIP, LaneDatabaseName, BlacklistMergeTime FROM servedlanes WHERE IsInitTransfer = 0;
         SELECT CardID AS TagID, Status, EffectiveDate, ReasonCode, BLHID, SynchTime FROM blacklisttags;
     ELSEIF OperationType = 10 THEN
         UPDATE LaneFastagProcess
-        SET IsInitTransfer = 1, BlacklistMergeTime = NOW(),
-            BlacklistUpdateTillTime = IFNULL((SELECT MAX(SynchTime) FROM blacklisttags), BlacklistUpdateTillTime)
+        SET IsInitTransfer = 1, BlacklistMergeTime = NOW()
         WHERE LaneID = _LaneID;
         SELECT 'done' AS RESULT;
     ELSEIF OperationType = 11 THEN

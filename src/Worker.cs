@@ -72,7 +72,7 @@ namespace DorsaNia
                 ConfigHelper.Config.ServerConString = serverDbSection.GetSection("Connection").Value;
 
                 Microsoft.Extensions.Configuration.IConfigurationSection localDBSection = ConfigHelper.Config.Configuration.GetSection("LocalDB");
-                ConfigHelper.Config.LocalDbType = (ConfigHelper.DbConnectionType)Convert.ToInt32(serverDbSection.GetSection("Type").Value);
+                ConfigHelper.Config.LocalDbType = (ConfigHelper.DbConnectionType)Convert.ToInt32(localDBSection.GetSection("Type").Value);
                 ConfigHelper.Config.LocalConString = localDBSection.GetSection("Connection").Value;
 
                 Microsoft.Extensions.Configuration.IConfigurationSection drive = ConfigHelper.Config.Configuration.GetSection("Drive");

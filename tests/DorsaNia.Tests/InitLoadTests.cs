@@ -24,16 +24,19 @@ namespace DorsaNia.Tests
             File.WriteAllText(archive + "/old.xml", "<NewDataSet />");
             File.SetLastAccessTime(archive + "/old.xml", DateTime.Now.AddHours(-2));
 
-            service.Start("--SynchRecordCount=2");
+            service.Start("--SynchRecordCount=1");
 
+            // A tag changed while the load is written reaches the lane by a later diff pass.
+            Service.WaitFor(() => service.Log().Contains("Going to bulk insert in ihmclblacklistfinaltagdetailsinit lane no.=1"), "the init load");
+            Db.Query(Db.Central, "UPDATE blacklisttags SET Status='W' WHERE CardID='T1';");
             string replayed = service.LaneFolder("BlacklistFilesForLane", 1) + "/recent.xml";
             Service.WaitFor(() => File.Exists(replayed), "the replayed archive");
-            Assert.Equal("T1=B,T2=B,T3=B,T4=B,T5=B", Db.LaneTags("lane1"));
             Assert.Equal(1, Convert.ToInt32(Db.LaneProcess(1, "IsInitTransfer")));
-            Assert.Equal(Db.NewestSynchTime(), Db.TillTime(1));
             Assert.True(File.Exists(archive + "/old.xml"));
-            // Five tags in batches of two.
+            // Five tags in batches of one.
             Assert.True(System.Text.RegularExpressions.Regex.Matches(service.Log(), "Bulk inserted in ihmclblacklistfinaltagdetailsinit, Lane No. 1").Count > 1);
+            Service.WaitFor(() => Db.LaneTags("lane1") == "T1=W,T2=B,T3=B,T4=B,T5=B", "the change made during the load", 90);
+            Assert.Equal(Db.NewestSynchTime(), Db.TillTime(1));
         }
 
         [Fact]
