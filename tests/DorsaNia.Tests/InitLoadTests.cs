@@ -27,14 +27,14 @@ namespace DorsaNia.Tests
             service.Start("--SynchRecordCount=1");
 
             // A tag changed while the load is written reaches the lane by a later diff pass.
-            Service.WaitFor(() => service.Log().Contains("Going to bulk insert in ihmclblacklistfinaltagdetailsinit lane no.=1"), "the init load");
+            Service.WaitFor(() => Convert.ToInt32(Db.Scalar(Db.Lane("lane1"), "SELECT COUNT(*) FROM ihmclblacklistfinaltagdetailsinit;")) > 0, "the init load");
             Db.Query(Db.Central, "UPDATE blacklisttags SET Status='W' WHERE CardID='T1';");
             string replayed = service.LaneFolder("BlacklistFilesForLane", 1) + "/recent.xml";
             Service.WaitFor(() => File.Exists(replayed), "the replayed archive");
             Assert.Equal(1, Convert.ToInt32(Db.LaneProcess(1, "IsInitTransfer")));
             Assert.True(File.Exists(archive + "/old.xml"));
             // Five tags in batches of one.
-            Assert.True(System.Text.RegularExpressions.Regex.Matches(service.Log(), "Bulk inserted in ihmclblacklistfinaltagdetailsinit, Lane No. 1").Count > 1);
+            Assert.Contains("Bulk inserted in ihmclblacklistfinaltagdetailsinit, Lane No. 1. total rows=1,", service.Log());
             Service.WaitFor(() => Db.LaneTags("lane1") == "T1=W,T2=B,T3=B,T4=B,T5=B", "the change made during the load", 90);
             Assert.Equal(Db.NewestSynchTime(), Db.TillTime(1));
         }
