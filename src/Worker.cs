@@ -92,10 +92,9 @@ namespace DorsaNia
                 ConfigHelper.Config.SynchLaneRecordCount = Convert.ToInt32(ConfigHelper.Config.Configuration.GetSection("SynchLaneRecordCount").Value);
 
               
-                // Trim on a missing key throws. The catch then skips every later step, including
-                // the connection check and the lane and plaza lookups.
-                ConfigHelper.Config.UniqueTagInit = Convert.ToInt32(ConfigHelper.Config.Configuration.GetSection("UniqueTagInit").Value.Trim());
-                ConfigHelper.Config.SynchPlateNumber = Convert.ToInt32(ConfigHelper.Config.Configuration.GetSection("SynchPlateNumber").Value.Trim());
+                // A missing key gives 0, as for the keys above.
+                ConfigHelper.Config.UniqueTagInit = Convert.ToInt32(ConfigHelper.Config.Configuration.GetSection("UniqueTagInit").Value?.Trim());
+                ConfigHelper.Config.SynchPlateNumber = Convert.ToInt32(ConfigHelper.Config.Configuration.GetSection("SynchPlateNumber").Value?.Trim());
 
 
                 MySqlHelperDAL.CheckDbConnection();
@@ -104,9 +103,9 @@ namespace DorsaNia
             }
             catch (Exception ex)
             {
-                // A failure here is only logged. ExecuteAsync still goes on with whatever values
-                // were already set.
+                // Passed on, so ExecuteAsync starts no thread on half-set values.
                 Common.WriteLog("(SetVariableValue) = " + ex.ToString(), false, "");
+                throw;
             }
 
         }

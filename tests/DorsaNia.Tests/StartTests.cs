@@ -41,5 +41,21 @@ namespace DorsaNia.Tests
             Assert.DoesNotContain("DataTransferServerToLane", log);
             Assert.DoesNotContain("Going to fetch Init TagID...", service.Log("_Intit.txt"));
         }
+
+        [Fact]
+        public void SettingThatFailsToParseStopsTheStartBeforeAnyThread()
+        {
+            using var service = new Service();
+            Db.Reset();
+            Db.AddLane(1, "lane1");
+
+            service.Start("--SynchRecordCount=x");
+
+            Service.WaitFor(() => service.Log().Contains("Service Start Failled.."), "the failed start");
+            // The lane-status thread reports within a few seconds of a start.
+            Thread.Sleep(5000);
+            Assert.DoesNotContain("Service Start Successfully", service.Log());
+            Assert.DoesNotContain("Lane-1 is", service.Log("_Intit.txt"));
+        }
     }
 }
