@@ -22,7 +22,8 @@ namespace DorsaNia.Helper
             public static int SynchPlateNumber = 0;
 
             /// <summary>
-            /// Set to false by MySqlHelperDAL.GetDataTableByProcedure when that call fails.
+            /// Set to false by a GetDataTableByProcedure call (BL, MySqlHelperDAL, MySqlHelperNew)
+            /// that fails.
             /// </summary>
             public static bool IsSuccess = false;
 

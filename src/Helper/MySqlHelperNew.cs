@@ -12,8 +12,8 @@ namespace DorsaNia.Helper
     using static DorsaNia.Logic.Common;
     /// <summary>
     /// Instance counterpart of MySqlHelperDAL, offering the same central-database calls plus a lane
-    /// connection probe. Each method catches and logs its own errors and reports failure only
-    /// through its return value.
+    /// connection probe. Each method catches and logs its own errors and reports failure through
+    /// its return value, or through Config.IsSuccess for GetDataTableByProcedure.
     /// </summary>
     public class MySqlHelperNew
     {
@@ -58,8 +58,8 @@ namespace DorsaNia.Helper
         }
 
         /// <summary>
-        /// Unlike the static version, this leaves Config.IsSuccess unchanged when it fails and only
-        /// logs the error. The caller gets an empty DataSet.
+        /// Like the static version, a failure clears Config.IsSuccess and is logged. The caller gets
+        /// an empty DataSet.
         /// </summary>
         public DataSet GetDataTableByProcedure(Dictionary<string, string> prams, string ProcedureName)
         {
@@ -88,6 +88,7 @@ namespace DorsaNia.Helper
                     }
                     catch (Exception ex)
                     {
+                        ConfigHelper.Config.IsSuccess = false;
                         WriteLog("GetDataTableByProcedure. Error=" + ex.ToString());
                     }
                     finally
@@ -98,6 +99,7 @@ namespace DorsaNia.Helper
             }
             catch (Exception ex)
             {
+                ConfigHelper.Config.IsSuccess = false;
                 WriteLog("GetDataTableByProcedure. Error=" + ex.ToString());
             }
             return dataSet;

@@ -13,8 +13,8 @@ namespace DorsaNia.Logic
     public class BL
     {
         /// <summary>
-        /// Has no try/catch, so MySql errors reach the caller. The sibling methods swallow them
-        /// instead.
+        /// Has no try/catch, so MySql errors reach the caller. The sibling methods catch them and
+        /// report the failure instead.
         /// </summary>
         public static DataTable GetDataTableByQuery(string query)
         {
@@ -35,8 +35,8 @@ namespace DorsaNia.Logic
         public static DataSet GetDataTableByProcedure(Dictionary<string, string> prams, string ProcedureName)
         {
             DataSet dtData = new DataSet();
-            // Any exception is swallowed and an empty DataSet is returned. The caller cannot tell
-            // that apart from a query that found no rows.
+            // On any exception Config.IsSuccess is cleared, as MySqlHelperDAL does, and an empty
+            // DataSet is returned.
             try
             {
                 switch (ConfigHelper.Config.ServerDbType)
@@ -49,13 +49,16 @@ namespace DorsaNia.Logic
                 }
             }
             catch (Exception e)
-            { }
+            {
+                ConfigHelper.Config.IsSuccess = false;
+                Common.WriteLog("GetDataTableByProcedure. Error=" + e.ToString());
+            }
             return dtData;
         }
 
         public static int ExecuteProcedure(Dictionary<string, string> prams, string ProcedureName)
         {
-            // Stays 0 for SqlServer or on any exception.
+            // Stays 0 for SqlServer; -1 on any exception.
             int result = 0;
             try
             {
@@ -69,7 +72,9 @@ namespace DorsaNia.Logic
                 }
             }
             catch (Exception e)
-            { }
+            {
+                result = -1;
+            }
             return result;
         }
 

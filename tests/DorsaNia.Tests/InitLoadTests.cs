@@ -1,3 +1,5 @@
+using System.Data;
+using DorsaNia.Helper;
 using DorsaNia.Logic;
 using Microsoft.Extensions.Hosting;
 using Xunit;
@@ -63,6 +65,19 @@ namespace DorsaNia.Tests
                 host.StopAsync().Wait();
                 Thread.Sleep(1000);
             }
+        }
+
+        [Fact]
+        public void FailedLaneProcedureCallClearsTheSuccessFlag()
+        {
+            ConfigHelper.Config.ServerConString = Db.Central;
+            ConfigHelper.Config.IsSuccess = true;
+
+            // OperationType 10 as the init load sends it, but without its other two parameters.
+            DataSet ds = new MySqlHelperNew().GetDataTableByProcedure(new Dictionary<string, string> { ["OperationType"] = "10" }, "USP_Fastag_BlacklistStatus_Get");
+
+            Assert.Empty(ds.Tables);
+            Assert.False(ConfigHelper.Config.IsSuccess);
         }
     }
 }
