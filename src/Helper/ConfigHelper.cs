@@ -72,9 +72,9 @@ namespace DorsaNia.Helper
                     if(dt!=null && dt.Rows.Count>0)
                     {
                         PlazaIPAddress = Convert.ToString(dt.Rows[0][0]);
-                        // This is a plain substring test on the whole connection string. If
-                        // ServerConString is null it throws, and the catch below logs the error.
-                        if(ServerConString.Contains(PlazaIPAddress))
+                        // The server named in ServerConString must be this address; a null or
+                        // unreadable connection string throws, and the catch below logs the error.
+                        if(new MySql.Data.MySqlClient.MySqlConnectionStringBuilder(ServerConString).Server == PlazaIPAddress)
                         {
                             IsValidIP = true;
                         }

@@ -138,7 +138,9 @@ namespace DorsaNia.Logic
                 }
             }
             catch (Exception ex)
-            { }
+            {
+                Common.WriteLog("SaveDiffFile. Error=" + ex.ToString() + ", Lane No. " + LaneNO, false, LaneNO);
+            }
 
             return result;
         }

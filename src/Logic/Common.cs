@@ -30,7 +30,9 @@ namespace DorsaNia.Logic
                 FileStream logFile;
                 if (!File.Exists(fileName))
                 {
-                    using (logFile = File.Create(fileName))
+                    // Opened without truncating, so a thread that created the file a moment
+                    // earlier keeps what it wrote.
+                    using (logFile = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
                     { }
                     logFile.Close();
                 }
@@ -69,7 +71,9 @@ namespace DorsaNia.Logic
                 FileStream logFile;
                 if (!File.Exists(fileName))
                 {
-                    using (logFile = File.Create(fileName))
+                    // Opened without truncating, so a thread that created the file a moment
+                    // earlier keeps what it wrote.
+                    using (logFile = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
                     { }
                     logFile.Close();
                 }

@@ -204,15 +204,15 @@ namespace DorsaNia.Logic
                                 }
 
                                 // Blocks until every lane finishes, so the slowest lane sets the
-                                // length of the pass. Task exceptions are swallowed here.
+                                // length of the pass. Task exceptions are logged here.
                                 Task allTasks = Task.WhenAll(tasks);
                                 try
                                 {
                                     allTasks.Wait();
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
-
+                                    Common.WriteLog("(GettingBlacklistTagFromServer)PlateNumber Task--" + ex.ToString(), false);
                                 }
 
                             }
@@ -409,9 +409,9 @@ namespace DorsaNia.Logic
                             {
                                 allTasks.Wait();
                             }
-                            catch
+                            catch (Exception ex)
                             {
-
+                                Common.WriteLog("(GettingBlacklistTagFromServer)Init Task--" + ex.ToString(), false);
                             }
 
                             // Cleared only after every lane task has ended, so the file-based pass
@@ -576,7 +576,9 @@ namespace DorsaNia.Logic
                                                 // 3000 newer than this lane's till-time sends 3000.
                                                 if (Interval > 0 && dtTagID.Rows.Count > 20000)
                                                 {
-                                                    dtUpdatedTillTime = dtTagID.Rows.OfType<DataRow>().Where(r => Convert.ToDateTime(r["SynchTime"]) > BlacklistUpdateTillTime).CopyToDataTable<DataRow>();
+                                                    // CopyToDataTable throws on no rows; an empty clone then leads to "Filter data not found."
+                                                    IEnumerable<DataRow> newerRows = dtTagID.Rows.OfType<DataRow>().Where(r => Convert.ToDateTime(r["SynchTime"]) > BlacklistUpdateTillTime);
+                                                    dtUpdatedTillTime = newerRows.Any() ? newerRows.CopyToDataTable<DataRow>() : dtTagID.Clone();
                                                     if (dtUpdatedTillTime.Rows.Count > 0 && dtUpdatedTillTime.Rows.Count <= 20000)
                                                     {
                                                         string filterSqlStr = Common.DiffStringFinal(dtUpdatedTillTime);
@@ -1071,7 +1073,7 @@ namespace DorsaNia.Logic
             {
                 try
                 {
-                    System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping();
+                    using System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping();
                     System.Net.NetworkInformation.PingReply reply = ping.Send(IPAddress, 1000);
                     if (reply != null)
                     {
