@@ -95,9 +95,9 @@ namespace DorsaNia.Helper
                         IsSuccess = true;
                         WriteLog("Bulk inserted in ihmclblacklistfinaltagdetailstemp, Lane No. " + LaneNo + ". total rows=" + dataTable.Rows.Count, true);
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        WriteLog("DiffBulkInert. Lane No. " + LaneNo + ",  Error=" + ex3.ToString(), false);
+                        WriteLog("DiffBulkInert. Lane No. " + LaneNo + ",  Error=" + ex.ToString(), false);
                     }
                     finally
                     {
@@ -133,9 +133,9 @@ namespace DorsaNia.Helper
                         IsSuccess = true;
                         WriteLog("Bulk inserted in ihmclblacklistfinaltagdetailsinit, Lane No. " + LaneNo + ". total rows=" + dataTable.Rows.Count, true);
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        WriteLog("InitBulkInert. Lane No. " + LaneNo + ",  Error=" + ex3.ToString(), false);
+                        WriteLog("InitBulkInert. Lane No. " + LaneNo + ",  Error=" + ex.ToString(), false);
                     }
                     finally
                     {
@@ -172,9 +172,9 @@ namespace DorsaNia.Helper
                         IsSuccess = true;
                         WriteLog("Bulk inserted in mfastagdetailstemp, Lane No. " + LaneNo + ". total rows=" + dataTable.Rows.Count, true);
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        WriteLog("PlateNumberBulkInert. Lane No. " + LaneNo + ",  Error=" + ex3.ToString(), false);
+                        WriteLog("PlateNumberBulkInert. Lane No. " + LaneNo + ",  Error=" + ex.ToString(), false);
                     }
                     finally
                     {

@@ -53,7 +53,7 @@ namespace DorsaNia.Helper
         /// </summary>
         public static DataSet GetDataTableByProcedure(Dictionary<string, string> prams, string ProcedureName)
         {
-            DataSet bjaDataSet = new DataSet();
+            DataSet dataSet = new DataSet();
             try
             {
                 using (MySqlConnection myConnection = new MySqlConnection(ConfigHelper.Config.ServerConString))
@@ -70,7 +70,7 @@ namespace DorsaNia.Helper
                         }
                         using (MySqlDataAdapter myAdapter = new MySqlDataAdapter(cmd))
                         {
-                            myAdapter.Fill(bjaDataSet);
+                            myAdapter.Fill(dataSet);
                         }
                     }
                 }
@@ -81,7 +81,7 @@ namespace DorsaNia.Helper
                 ConfigHelper.Config.IsSuccess = false;
                 WriteLog("GetDataTableByProcedure. Error=" + ex.ToString());
             }
-            return bjaDataSet;
+            return dataSet;
         }
         /// <summary>
         /// Returns the affected-row count from ExecuteNonQuery, or -1 after any error. The error is

@@ -19,8 +19,8 @@ namespace DorsaNia.Logic
         {
             try
             {
-                string headerTag = "BelroToBlacklistUpdateOnLaneService" + ConfigHelper.Config.Seperator + DateTime.Now.ToString("yyyy-MM-dd") + ConfigHelper.Config.Seperator + DateTime.Now.Hour.ToString();
-                string fileDirectory = ConfigHelper.Config.Drive + "BelroTo" + ConfigHelper.Config.Seperator + "Log" + ConfigHelper.Config.Seperator + headerTag;
+                string hourFolder = "BelroToBlacklistUpdateOnLaneService" + ConfigHelper.Config.Seperator + DateTime.Now.ToString("yyyy-MM-dd") + ConfigHelper.Config.Seperator + DateTime.Now.Hour.ToString();
+                string fileDirectory = ConfigHelper.Config.Drive + "BelroTo" + ConfigHelper.Config.Seperator + "Log" + ConfigHelper.Config.Seperator + hourFolder;
                 if (!Directory.Exists(fileDirectory))
                 {
                     CreateDirectory(fileDirectory);
@@ -41,12 +41,12 @@ namespace DorsaNia.Logic
                 // lets it be read while in use.
                 using (FileStream fs = new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                 {
-                    StreamWriter midFile = new StreamWriter(fs);
+                    StreamWriter logWriter = new StreamWriter(fs);
                     // The newline goes before each entry, so a new file starts with a blank line.
-                    midFile.Write(Environment.NewLine);
-                    midFile.Write(DateTime.Now.ToString("HH:mm:ss.fff") + " | " + message + ", Status=" + (IsSuccess ? "Success" : "Failed"));
-                    midFile.Flush();
-                    midFile.Close();
+                    logWriter.Write(Environment.NewLine);
+                    logWriter.Write(DateTime.Now.ToString("HH:mm:ss.fff") + " | " + message + ", Status=" + (IsSuccess ? "Success" : "Failed"));
+                    logWriter.Flush();
+                    logWriter.Close();
                 }
             }
             catch (Exception ex)
@@ -60,8 +60,8 @@ namespace DorsaNia.Logic
         {
             try
             {
-                string headerTag = "BelroToBlacklistUpdateOnLaneService" + ConfigHelper.Config.Seperator + DateTime.Now.ToString("yyyy-MM-dd") + ConfigHelper.Config.Seperator + DateTime.Now.Hour.ToString();
-                string fileDirectory = ConfigHelper.Config.Drive + "BelroTo" + ConfigHelper.Config.Seperator + "Log" + ConfigHelper.Config.Seperator + headerTag;
+                string hourFolder = "BelroToBlacklistUpdateOnLaneService" + ConfigHelper.Config.Seperator + DateTime.Now.ToString("yyyy-MM-dd") + ConfigHelper.Config.Seperator + DateTime.Now.Hour.ToString();
+                string fileDirectory = ConfigHelper.Config.Drive + "BelroTo" + ConfigHelper.Config.Seperator + "Log" + ConfigHelper.Config.Seperator + hourFolder;
                 if (!Directory.Exists(fileDirectory))
                 {
                     CreateDirectory(fileDirectory);
@@ -80,11 +80,11 @@ namespace DorsaNia.Logic
 
                 using (FileStream fs = new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                 {
-                    StreamWriter midFile = new StreamWriter(fs);
-                    midFile.Write(Environment.NewLine);
-                    midFile.Write(DateTime.Now.ToString("HH:mm:ss.fff") + " | " + message + ", Status=" + (IsSuccess ? "Success" : "Failed"));
-                    midFile.Flush();
-                    midFile.Close();
+                    StreamWriter logWriter = new StreamWriter(fs);
+                    logWriter.Write(Environment.NewLine);
+                    logWriter.Write(DateTime.Now.ToString("HH:mm:ss.fff") + " | " + message + ", Status=" + (IsSuccess ? "Success" : "Failed"));
+                    logWriter.Flush();
+                    logWriter.Close();
                 }
             }
             catch (Exception ex)
@@ -99,16 +99,16 @@ namespace DorsaNia.Logic
         {
             try
             {
-                string[] fileslist = Path.Split(ConfigHelper.Config.Seperator);
-                if (fileslist.Length > 0)
+                string[] segments = Path.Split(ConfigHelper.Config.Seperator);
+                if (segments.Length > 0)
                 {
                     string currentDir = "";
-                    foreach (string filess in fileslist)
+                    foreach (string segment in segments)
                     {
                         try
                         {
                             // An empty first segment is the root of an absolute path, such as "/var/x".
-                            currentDir = (currentDir.Length > 0 || filess.Length == 0) ? (currentDir + ConfigHelper.Config.Seperator + filess) : (filess);
+                            currentDir = (currentDir.Length > 0 || segment.Length == 0) ? (currentDir + ConfigHelper.Config.Seperator + segment) : (segment);
                             if (!Directory.Exists(currentDir))
                             {
                                 Directory.CreateDirectory(currentDir);

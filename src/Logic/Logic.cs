@@ -1065,7 +1065,7 @@ namespace DorsaNia.Logic
         public static bool PingStatus(string IPAddress)
         {
             bool IsPass = true;
-            int PingIero = 0;
+            int PingFailCount = 0;
 
             // Each try waits up to 1000 ms plus a 200 ms pause, so one lane can take about 12
             // seconds. Lanes are pinged in parallel tasks.
@@ -1078,22 +1078,22 @@ namespace DorsaNia.Logic
                     if (reply != null)
                     {
                         if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
-                        { PingIero = 0; }
+                        { PingFailCount = 0; }
                         else
                         {
-                            PingIero++;
+                            PingFailCount++;
                         }
                     }
                     else
-                    { PingIero++; }
+                    { PingFailCount++; }
                 }
                 catch
                 {
-                    PingIero++;
+                    PingFailCount++;
                 }
                 Thread.Sleep(200);
             }
-            if (PingIero > 5)
+            if (PingFailCount > 5)
             {
                 IsPass = false;
             }
@@ -1116,14 +1116,14 @@ namespace DorsaNia.Logic
                     ConfigHelper.Config.GetLaneConfiguration();
                 }
 
-                string assembly = ConfigHelper.Config.Drive + "BelroTo" + ConfigHelper.Config.Seperator + "BlacklistFiles" + ConfigHelper.Config.Seperator;
+                string blacklistFilesPath = ConfigHelper.Config.Drive + "BelroTo" + ConfigHelper.Config.Seperator + "BlacklistFiles" + ConfigHelper.Config.Seperator;
 
-                string assembly2 = ConfigHelper.Config.Drive + "BelroTo" + ConfigHelper.Config.Seperator + "BlacklistFilesForLane" + ConfigHelper.Config.Seperator;
+                string blacklistFilesForLanePath = ConfigHelper.Config.Drive + "BelroTo" + ConfigHelper.Config.Seperator + "BlacklistFilesForLane" + ConfigHelper.Config.Seperator;
                 if(ConfigHelper.Config.dtLanes != null && ConfigHelper.Config.dtLanes.Rows.Count > 0)
                 {
                     foreach (DataRow dr in ConfigHelper.Config.dtLanes.Rows)
                     {
-                        string folder = assembly + ConfigHelper.Config.Seperator + "Lane" + dr[0].ToString();
+                        string folder = blacklistFilesPath + ConfigHelper.Config.Seperator + "Lane" + dr[0].ToString();
                         if (Directory.Exists(folder))
                         {
                             Directory.GetFiles(folder, "*.*",
@@ -1141,7 +1141,7 @@ namespace DorsaNia.Logic
                             .ForEach(f => f.Delete());
                         }
                          
-                        string folder2 = assembly2 + ConfigHelper.Config.Seperator + "Lane" + dr[0].ToString();
+                        string folder2 = blacklistFilesForLanePath + ConfigHelper.Config.Seperator + "Lane" + dr[0].ToString();
 
                         // Files waiting in BlacklistFilesForLane are pruned only when the matching
                         // BlacklistFiles lane folder also exists, using the same day and 15-minute
