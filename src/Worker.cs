@@ -75,8 +75,7 @@ namespace DorsaNia
                 ConfigHelper.Config.LocalDbType = (ConfigHelper.DbConnectionType)Convert.ToInt32(localDBSection.GetSection("Type").Value);
                 ConfigHelper.Config.LocalConString = localDBSection.GetSection("Connection").Value;
 
-                Microsoft.Extensions.Configuration.IConfigurationSection drive = ConfigHelper.Config.Configuration.GetSection("Drive");
-                ConfigHelper.Config.Drive = drive.Value;
+                ConfigHelper.Config.Drive = ConfigHelper.Config.Configuration.GetSection("Drive").Value;
 
                 // Used for every log path. Linux gets "/", and every other platform gets "\".
                 ConfigHelper.Config.Seperator = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux) ? "/" : "\\"; 

@@ -31,7 +31,7 @@ namespace DorsaNia.Helper
                         using (MySqlCommand MYSQLCommand = new MySqlCommand(sCommand.ToString(), CN))
                         {
                             MYSQLCommand.CommandType = CommandType.Text;
-                            int returnValue = MYSQLCommand.ExecuteNonQuery();
+                            MYSQLCommand.ExecuteNonQuery();
                             Retval = true;
                         }
                     }

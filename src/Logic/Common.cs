@@ -27,14 +27,12 @@ namespace DorsaNia.Logic
                 }
                 // A null LaneID throws on Length, and the catch below drops the entry.
                 string fileName = (fileDirectory) + ConfigHelper.Config.Seperator + ((LaneID.Length == 0) ? (DateTime.Now.Hour.ToString()) : (DateTime.Now.Hour.ToString() + "-" + LaneID)) + ".txt";
-                FileStream logFile;
                 if (!File.Exists(fileName))
                 {
                     // Opened without truncating, so a thread that created the file a moment
                     // earlier keeps what it wrote.
-                    using (logFile = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
+                    using (new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
                     { }
-                    logFile.Close();
                 }
 
                 // FileShare.ReadWrite lets several threads append to the same hourly file, and
@@ -68,14 +66,12 @@ namespace DorsaNia.Logic
                 }
 
                 string fileName = (fileDirectory) + ConfigHelper.Config.Seperator + DateTime.Now.Hour.ToString() + "_Intit" + ".txt";
-                FileStream logFile;
                 if (!File.Exists(fileName))
                 {
                     // Opened without truncating, so a thread that created the file a moment
                     // earlier keeps what it wrote.
-                    using (logFile = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
+                    using (new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
                     { }
-                    logFile.Close();
                 }
 
                 using (FileStream fs = new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))

@@ -56,7 +56,6 @@ namespace DorsaNia.Logic
                 dictParam.Add("_LaneID", "1");
                 dictParam.Add("_IsActive", "1");
 
-                DataTable dtLane = new DataTable();
                 DataSet ds = BL.GetDataTableByProcedure(dictParam, "USP_Fastag_BlacklistStatus_Get");
 
                 if (ds != null && ds.Tables.Count > 0)
@@ -72,8 +71,8 @@ namespace DorsaNia.Logic
                             ml.LaneIPAddress = dr["LaneIP"].ToString();
                             ml.LaneDBName = dr["LaneDatabaseName"].ToString();
 
-                            ml.IsActive = Convert.ToInt32(dr["IsActive"]).Equals(1) ? true : false;
-                            ml.IsPingStatus = Convert.ToInt32(dr["IsActive"]).Equals(1) ? true : false;
+                            ml.IsActive = Convert.ToInt32(dr["IsActive"]).Equals(1);
+                            ml.IsPingStatus = Convert.ToInt32(dr["IsActive"]).Equals(1);
                             // Lanes inactive at load get a time 15 seconds in the past, so they
                             // cross the 30-second down threshold in UpdateLaneStatus 15 seconds
                             // sooner.
@@ -141,8 +140,6 @@ namespace DorsaNia.Logic
                                     // LocalConString takes lane IP, database name, user and
                                     // password as its four format arguments, in that order.
                                     string connectionStr = string.Format(ConfigHelper.Config.LocalConString, dr["LaneIP"].ToString().Trim(), dr["LaneDatabaseName"].ToString().Trim(), "laneappuser", "<LANE_DB_PASSWORD>");
-                                    string LaneIP = dr["LaneIP"].ToString().Trim();
-                                    string LaneDB = dr["LaneDatabaseName"].ToString().Trim();
                                     string LaneID = Convert.ToString(dr["LaneID"]);
 
                                     tasks.Add(Task.Run(() =>
@@ -163,7 +160,6 @@ namespace DorsaNia.Logic
                                             Common.WriteLog("Going to bulk insert in mfastagdetailstemp lane no.=" + LaneID + " , total rows=" + dtTagID.Rows.Count.ToString(), true, LaneID);
 
                                             bool resultFilelane = false;
-                                            MySqlBulkDAL objBulk = new MySqlBulkDAL();
                                             MySqlHelperConnectorDAL mySqlHelperConnector = new MySqlHelperConnectorDAL();
                                             // Batches are written one by one with a 1-second pause
                                             // between them. The first failure stops this lane, and
@@ -273,8 +269,6 @@ namespace DorsaNia.Logic
                             foreach (DataRow dr in dtLane.Rows)
                             {
                                 string connectionStr = string.Format(ConfigHelper.Config.LocalConString, dr["LaneIP"].ToString().Trim(), dr["LaneDatabaseName"].ToString().Trim(), "laneappuser", "<LANE_DB_PASSWORD>");
-                                string LaneIP = dr["LaneIP"].ToString().Trim();
-                                string LaneDB = dr["LaneDatabaseName"].ToString().Trim();
                                 string LaneID = Convert.ToString(dr["LaneID"]);
                                 // Read before the task starts. It is used after the swap to choose
                                 // which recent files to replay.
@@ -298,7 +292,6 @@ namespace DorsaNia.Logic
                                         Common.WriteLog("Going to bulk insert in ihmclblacklistfinaltagdetailsinit lane no.=" + LaneID + " , total rows=" + dtTagID.Rows.Count.ToString(), true, LaneID);
 
                                         bool resultFilelane = false;
-                                        MySqlBulkDAL objBulk = new MySqlBulkDAL();
                                         MySqlHelperConnectorDAL mySqlHelperConnector = new MySqlHelperConnectorDAL();
                                         foreach (DataTable dataTable in lstBlacklist)
                                         {
@@ -505,8 +498,7 @@ namespace DorsaNia.Logic
                                 DateTime minLastSynchTime = (DateTime)dtLane.Rows.OfType<DataRow>().Min(r => r["BlacklistUpdateTillTime"]);
                                 DateTime maxLastSynchTime = (DateTime)dtLane.Rows.OfType<DataRow>().Max(r => r["BlacklistUpdateTillTime"]);
 
-                                TimeSpan interval = (TimeSpan)(maxLastSynchTime - minLastSynchTime);
-                                double Interval = interval.TotalMinutes;
+                                double Interval = (maxLastSynchTime - minLastSynchTime).TotalMinutes;
 
                                 if (Interval > 0)
                                 {
@@ -536,8 +528,6 @@ namespace DorsaNia.Logic
                                         try
                                         {
                                             string connectionStr = string.Format(ConfigHelper.Config.LocalConString, dr["LaneIP"].ToString().Trim(), dr["LaneDatabaseName"].ToString().Trim(), "laneappuser", "<LANE_DB_PASSWORD>");
-                                            string LaneIP = dr["LaneIP"].ToString().Trim();
-                                            string LaneDB = dr["LaneDatabaseName"].ToString().Trim();
                                             string LaneID = Convert.ToString(dr["LaneID"]);
                                             DateTime LastSynchTime = Convert.ToDateTime(dr["LastSynchTime"]);
                                             DateTime BlacklistUpdateTillTime = Convert.ToDateTime(dr["BlacklistUpdateTillTime"]);
@@ -559,7 +549,6 @@ namespace DorsaNia.Logic
                                             }
 
                                             bool isValid = false;
-                                            bool blnLoopRun = false;
                                             MySqlBulkDAL objBulk = new MySqlBulkDAL();
                                             MySqlHelperConnectorDAL mySqlHelperConnector = new MySqlHelperConnectorDAL();
 
@@ -585,7 +574,6 @@ namespace DorsaNia.Logic
 
                                                         Common.WriteLog("Going to Filter Tags Bulk insert on lane no.=" + LaneID + " , total rows=" + dtTagID.Rows.Count.ToString() + ", Filter rows=" + dtUpdatedTillTime.Rows.Count.ToString(), true);
                                                         isValid = objBulk.SaveDiffFile(filterSqlStr, connectionStr, LaneID);
-                                                        blnLoopRun = true;
                                                     }
                                                     else if (dtUpdatedTillTime.Rows.Count > 20000)
                                                     {
@@ -723,8 +711,6 @@ namespace DorsaNia.Logic
                                             Common.WriteLog("Step 4= Going to Connect Lane=" + dr["LaneIP"].ToString().Trim(), true, dr["LaneIP"].ToString().Trim());
 
                                             string connectionStr = string.Format(ConfigHelper.Config.LocalConString, dr["LaneIP"].ToString().Trim(), dr["LaneDatabaseName"].ToString().Trim(), "laneappuser", "<LANE_DB_PASSWORD>");
-                                            string LaneIP = dr["LaneIP"].ToString().Trim();
-                                            string LaneDB = dr["LaneDatabaseName"].ToString().Trim();
                                             string LaneID = Convert.ToString(dr["LaneID"]);
 
                                             MySqlHelperNew mySqlHelper = new MySqlHelperNew();
@@ -735,7 +721,6 @@ namespace DorsaNia.Logic
                                             if (isValid)
                                             {
 
-                                                DataTable dtUpdatedTillTime = new DataTable();
                                                 MySqlBulkDAL objBulk = new MySqlBulkDAL();
 
                                                 string backpath = ConfigHelper.Config.Drive + "BelroTo" + ConfigHelper.Config.Seperator + "BlacklistFilesForLane" + ConfigHelper.Config.Seperator + "Lane" + LaneID;
@@ -1027,7 +1012,6 @@ namespace DorsaNia.Logic
                             dictParam.Add("_LaneID", ml.LaneID.ToString());
                             dictParam.Add("_IsActive", ml.IsActive.Equals(true) ? "1" : "0");
 
-                            DataTable dtLane = new DataTable();
                             DataSet ds = BL.GetDataTableByProcedure(dictParam, "USP_Fastag_BlacklistStatus_Get");
 
                             DataTable dtResult = new DataTable();
