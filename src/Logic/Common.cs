@@ -27,16 +27,8 @@ namespace DorsaNia.Logic
                 }
                 // A null LaneID throws on Length, and the catch below drops the entry.
                 string fileName = (fileDirectory) + ConfigHelper.Config.Seperator + ((LaneID.Length == 0) ? (DateTime.Now.Hour.ToString()) : (DateTime.Now.Hour.ToString() + "-" + LaneID)) + ".txt";
-                if (!File.Exists(fileName))
-                {
-                    // Opened without truncating, so a thread that created the file a moment
-                    // earlier keeps what it wrote.
-                    using (new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
-                    { }
-                }
-
-                // FileShare.ReadWrite lets several threads append to the same hourly file, and
-                // lets it be read while in use.
+                // Append creates a missing file and never truncates. FileShare.ReadWrite lets several
+                // threads append to the same hourly file, and lets it be read while in use.
                 using (FileStream fs = new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                 {
                     StreamWriter logWriter = new StreamWriter(fs);
@@ -66,14 +58,6 @@ namespace DorsaNia.Logic
                 }
 
                 string fileName = (fileDirectory) + ConfigHelper.Config.Seperator + DateTime.Now.Hour.ToString() + "_Intit" + ".txt";
-                if (!File.Exists(fileName))
-                {
-                    // Opened without truncating, so a thread that created the file a moment
-                    // earlier keeps what it wrote.
-                    using (new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
-                    { }
-                }
-
                 using (FileStream fs = new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                 {
                     StreamWriter logWriter = new StreamWriter(fs);
